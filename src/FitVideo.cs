@@ -359,8 +359,12 @@ internal static class Program
 
     private static int Exit(int code)
     {
-        Console.WriteLine("\nPress any key to close . . . ");
-        Console.ReadKey(true);
+        if (PauseAtEnd)
+        {
+            Console.WriteLine("\nPress any key to close . . . ");
+            Console.ReadKey(true);
+        }
+
         return code;
     }
 
