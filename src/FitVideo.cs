@@ -211,9 +211,9 @@ internal static class Program
                 if (videoKbps < minVideoKbps)
                 {
                     Console.WriteLine($"\nSkipping {resolution.Width}x{resolution.Height}: budget {videoKbps}k is below floor {minVideoKbps}k.");
-                    if (resolution.Height <= 240 && selectedAudioKbps > MinAudioKbps)
+                    if (resolution.Height <= 240)
                     {
-                        selectedAudioKbps = MinAudioKbps;
+                        selectedAudioKbps = Math.Min(selectedAudioKbps, MinAudioKbps);
                         videoKbps = ComputeStartingVideoBitrateKbps(targetBytes, duration, selectedAudioKbps);
                         if (videoKbps < minVideoKbps)
                         {
@@ -321,6 +321,7 @@ internal static class Program
         var args = new List<string>
         {
             "-y",
+            "-noautorotate",
             "-i", Quote(inputPath),
             "-map", "0:v:0",
             "-c:v", VideoCodec,

@@ -18,7 +18,10 @@ public sealed class FitVideoTests : IDisposable
     [Fact]
     public void FitsOneFileWithItsAudio()
     {
-        MakeVideo("clip.mp4", 320, 240, 3);
+        MakeVideo("landscape.mp4", 320, 240, 3);
+        // As a phone stores a portrait video: landscape frames with a rotation for the player.
+        RunTool("ffmpeg", "-nostdin", "-v", "error", "-i", Path.Combine(workDir, "landscape.mp4"),
+            "-c", "copy", "-metadata:s:v", "rotate=90", Path.Combine(workDir, "clip.mp4"));
 
         var (exitCode, output) = RunFitVideo(["clip.mp4"]);
 
@@ -27,6 +30,7 @@ public sealed class FitVideoTests : IDisposable
         var result = Path.Combine(workDir, "clip_10MB.mp4");
         Assert.InRange(new FileInfo(result).Length, 1, 10 * 1024 * 1024);
         Assert.Equal("aac", Probe(result, "a", "codec_name"));
+        Assert.Equal("320x240x90", Probe(result, "v", "width,height:stream_side_data=rotation"));
     }
 
     [Fact]
@@ -62,12 +66,14 @@ public sealed class FitVideoTests : IDisposable
     [Fact]
     public void DropsTheAudioWithOptionA()
     {
-        MakeVideo("clip.mp4", 160, 90, 2);
+        // At 1 MB, 40 s leaves the lowest resolution a budget just below its floor; it is tried anyway, as with audio.
+        MakeVideo("clip.mp4", 426, 240, 40);
 
-        var (exitCode, _) = RunFitVideo(["-a", "clip.mp4"]);
+        var (exitCode, output) = RunFitVideo(["-a", "clip.mp4", "1"]);
 
         Assert.Equal(0, exitCode);
-        Assert.Equal("", Probe(Path.Combine(workDir, "clip_10MB.mp4"), "a", "codec_name"));
+        Assert.Contains("Trying 426x240 anyway", output);
+        Assert.Equal("", Probe(Path.Combine(workDir, "clip_1MB.mp4"), "a", "codec_name"));
     }
 
     [Theory]
